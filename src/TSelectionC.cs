@@ -1,0 +1,9 @@
+namespace GarvoTec
+{
+    public enum TSelectionC
+    {
+        Cumulative,
+
+        CumulativeInSpread
+    }
+}
