@@ -1,9 +1,0 @@
-namespace GarvoTec
-{
-    public enum TSelectionC
-    {
-        Cumulative,
-
-        CumulativeInSpread
-    }
-}
