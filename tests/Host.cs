@@ -1,6 +1,9 @@
 using System.Globalization;
 using ATAS.Indicators;
 
+// Market_Risk_Limits_Cumulative keeps its filters in static fields, shared by every copy.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GarvoTec.Tests;
 
 /// <summary>
