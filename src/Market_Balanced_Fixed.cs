@@ -485,8 +485,8 @@ namespace GarvoTec
 					if (_TimeZone > 0)
 					{
 						// With a positive offset, the open is the first bar at or after that hour
-						// whose hour is greater than the previous bar's.
-						if (candle.Time.Hour >= _TimeZone && currentCandle.Time.Hour < candle.Time.Hour)
+						// whose previous bar is before that hour.
+						if (candle.Time.Hour >= _TimeZone && currentCandle.Time.Hour < _TimeZone)
 						{
 							_DayOpen = candle.Open;
 							_DayOpenFound = true;
@@ -498,8 +498,8 @@ namespace GarvoTec
 					if (_TimeZone < 0)
 					{
 						// A negative offset is wrapped to an hour of the previous evening, so -3
-						// looks for bars at hour 21 or later.
-						if (candle.Time.Hour >= (24 + _TimeZone) && currentCandle.Time.Hour < candle.Time.Hour)
+						// looks for the first bar at hour 21 or later after a bar before 21.
+						if (candle.Time.Hour >= (24 + _TimeZone) && currentCandle.Time.Hour < (24 + _TimeZone))
 						{
 							_DayOpen = candle.Open;
 							_DayOpenFound = true;
@@ -553,9 +553,9 @@ namespace GarvoTec
 			{
 				var candle = GetCandle(CurrentBar - 1);
 
-				// Compares day-of-year, so a new day arms init through _first instead of extending
+				// Compares dates, so a new day arms init through _first instead of extending
 				// the old band.
-				if (candle.Time.DayOfYear > _LastDay.DayOfYear)
+				if (candle.Time.Date > _LastDay.Date)
 				{
 					_first = true;
 				}

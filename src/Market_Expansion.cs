@@ -146,7 +146,7 @@ namespace GarvoTec
 					}
 					
 					if (_TimeZone > 0){
-						if (candle.Time.Hour >= _TimeZone && candle1.Time.Hour < candle.Time.Hour)
+						if (candle.Time.Hour >= _TimeZone && candle1.Time.Hour < _TimeZone)
 	                	    {
 								_DayOpen = candle.Open;
 								_DayOpenFound = true;
@@ -158,7 +158,7 @@ namespace GarvoTec
 					}
 					
 					if (_TimeZone < 0){
-						if (candle.Time.Hour >= (24 + _TimeZone) && candle1.Time.Hour < candle.Time.Hour)
+						if (candle.Time.Hour >= (24 + _TimeZone) && candle1.Time.Hour < (24 + _TimeZone))
 	                	    {
 								_DayOpen = candle.Open;
 								_DayOpenFound = true;

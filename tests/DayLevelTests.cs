@@ -42,7 +42,7 @@ public class DayLevelTests
 
     [Theory]
     [InlineData(0, 100)]
-    [InlineData(3, 104)]
+    [InlineData(2, 103)]
     [InlineData(-3, 98)]
     public void Market_Expansion_scores_both_sides_against_the_days_open(int timeZone, int dayOpen)
     {
@@ -83,7 +83,7 @@ public class DayLevelTests
 
     [Theory]
     [InlineData(0, 1000)]
-    [InlineData(3, 1040)]
+    [InlineData(2, 1030)]
     [InlineData(-3, 980)]
     public void Market_Balanced_Fixed_time_zone_picks_the_days_open(int timeZone, int dayOpen)
     {
@@ -102,7 +102,7 @@ public class DayLevelTests
         indicator.Range = 200;
         Assert.Equal((1100m, 900m), (indicator.Value("MAX", 2), indicator.Value("MIN", 4)));
 
-        indicator.Bar("2026-01-07 00:00", 1200, 1200, 1200, 1200);
+        indicator.Bar("2027-01-01 00:00", 1200, 1200, 1200, 1200);
         indicator.Trade(Buy, 0, 0, (1200, 1));
         indicator.Depth(Bid, 1199, 5);
         Assert.Equal((1200m, 0m), (indicator.Value("Цена открытия", 5), indicator.Value("Цена открытия", 4)));
