@@ -554,10 +554,11 @@ namespace GarvoTec
 				var candle = GetCandle(CurrentBar - 1);
 
 				// Compares dates, so a new day arms init through _first instead of extending
-				// the old band.
+				// the old band, and nothing is drawn until init finds the new day's open.
 				if (candle.Time.Date > _LastDay.Date)
 				{
 					_first = true;
+					_DayOpenFound = false;
 				}
 				else
 				{

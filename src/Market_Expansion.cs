@@ -36,6 +36,10 @@ namespace GarvoTec
  	    private decimal _TradeAsk, _TradeBid, _VolumeAsk, _VolumeBid;
         private decimal _LimitAsk, _LimitBid;
         /// <summary>
+        /// Volume of each level added in this bar without being counted, which its removal gives back.
+        /// </summary>
+        private Dictionary<decimal, decimal> _UncountedAsks = new Dictionary<decimal, decimal>(), _UncountedBids = new Dictionary<decimal, decimal>();
+        /// <summary>
         /// Open of the first bar of the current session, found by init(). Nothing is drawn until it
         /// is set.
         /// </summary>
@@ -208,6 +212,8 @@ namespace GarvoTec
 
                 // Starting limits are the full resting volume on each side, and the depth handlers
                 // then adjust them by deltas within the bar.
+                _UncountedAsks.Clear();
+                _UncountedBids.Clear();
                 foreach (var ask in _asks)
                 {
                     _LimitAsk += _asks[ask.Key].Volume;
@@ -296,6 +302,7 @@ namespace GarvoTec
 									difference = arg.Volume;
 									_LimitBid = _LimitBid + difference;
 								}
+								else _UncountedBids[arg.Price] = arg.Volume;
 
 								_bids.Add(arg.Price, arg);
 							}
@@ -318,12 +325,13 @@ namespace GarvoTec
 								{
 									// When a level is removed, its last stored volume is
 									// subtracted, but only under the same lower-level check used
-									// when levels are added.
-									difference = -_bids[arg.Price].Volume;
+									// when levels are added, and less what was never counted.
+									difference = _UncountedBids.GetValueOrDefault(arg.Price) - _bids[arg.Price].Volume;
 									_LimitBid = _LimitBid + difference;
 								}
 
 								_bids.Remove(arg.Price);
+								_UncountedBids.Remove(arg.Price);
 							}
 							else
 							{
@@ -359,6 +367,7 @@ namespace GarvoTec
 									difference = arg.Volume;
 									_LimitAsk = _LimitAsk + difference;
 								}
+								else _UncountedAsks[arg.Price] = arg.Volume;
 
 								_asks.Add(arg.Price, arg);
 							}
@@ -378,10 +387,11 @@ namespace GarvoTec
 								}
 								if (flag)
 								{
-									difference = -_asks[arg.Price].Volume;
+									difference = _UncountedAsks.GetValueOrDefault(arg.Price) - _asks[arg.Price].Volume;
 									_LimitAsk = _LimitAsk + difference;
 								}
 								_asks.Remove(arg.Price);
+								_UncountedAsks.Remove(arg.Price);
 							}
 							else
 							{
@@ -412,8 +422,9 @@ namespace GarvoTec
 	            }
 				else
 				{
-					// Each ratio below returns early when its denominator is zero, so later
-					// components keep their previous values for this update.
+					// Each ratio below, up to the trade-count shares, returns early when its
+					// denominator is zero, so later components keep their previous values for this
+					// update.
 					if (_LimitAsk + _LimitBid == 0)	return;
 	
 		            _Pask = _LimitAsk / (_LimitAsk + _LimitBid);
@@ -435,13 +446,13 @@ namespace GarvoTec
 		            _Wask = _TradeAsk / (_TradeAsk + _TradeBid);
 		            _Wbid = _TradeBid / (_TradeAsk + _TradeBid);
 	
-		            if (_Wask == 0) return;  
 		            // Dividing by the squared trade-count share means that, for equal R, P, D and
-		            // Q, a side with half the trades scores four times higher.
+		            // Q, a side with half the trades scores four times higher. A side with no trades
+		            // in the bar keeps its score of 0, and the other side is still drawn.
+		            if (_Wask != 0)
 		            _Kask = _Rask * _Pask * _D * _Qask / (_Wask * _Wask);
 	
-		            if (_Wbid == 0) return;  
-					
+		            if (_Wbid != 0)
 		            _Kbid = _Rbid * _Pbid * _D * _Qbid / (_Wbid * _Wbid);
 	
 	            if (_Kask < 0) _Kask = 0;

@@ -666,9 +666,8 @@ namespace GarvoTec
 					}
 					else
 					{
-						// When a level reaches zero and counts, the stored entry is kept and its
-						// last volume is subtracted as a pull. When it does not count, the level
-						// is simply forgotten.
+						// When a level reaches zero and counts, its last volume is subtracted as a
+						// pull. Either way the level is forgotten, so a refill starts afresh.
 						if (arg.Volume == 0)
 						{
 							Level_is_not_first = false;
@@ -684,6 +683,7 @@ namespace GarvoTec
 							{
 								Delta = this._bids[arg.Price].Volume;
 								ProcessBidMinus(arg, Delta);
+								this._bids.Remove(arg.Price);
 							}
 							else
 							{
@@ -745,6 +745,7 @@ namespace GarvoTec
 							{
 								Delta = this._asks[arg.Price].Volume;
 								ProcessAskMinus(arg, Delta);
+								this._asks.Remove(arg.Price);
 							}
 							else
 							{
@@ -835,9 +836,9 @@ namespace GarvoTec
 					}
 				}
 
-				// A total at or below zero resets that side's groups, so accumulation restarts
-				// from zero instead of carrying a deficit forward.
-				if (AskSumm <= 0) ClearAsks();
+				// A total below zero resets that side's groups, so accumulation restarts from
+				// zero instead of carrying a deficit forward.
+				if (AskSumm < 0) ClearAsks();
 				AskSumm = Math.Max(AskSumm, 0);
 
 				this._Indicator1[CurrentBar - 1].Close = AskSumm;
@@ -847,7 +848,7 @@ namespace GarvoTec
 				// Bids are plotted below zero. The sign is flipped, and the Low of the bar tracks
 				// the deepest value reached.
 				BidSumm = -BidSumm;
-				if (BidSumm >= 0) ClearBids();
+				if (BidSumm > 0) ClearBids();
 				BidSumm = Math.Min(BidSumm, 0);
 
 				this._Indicator2[CurrentBar - 1].Close = BidSumm;

@@ -34,9 +34,6 @@ public class DayLevelTests
         indicator.Depth(Ask, 107, 30);
         indicator.Trade(Buy, 0, 0, (106, 4));
         indicator.Trade(Buy, 0, 0, (106, 6));
-        // Trades on one side only: the bid share of trades is 0, so nothing is drawn yet.
-        Assert.Equal(0, indicator.Candle("Indicator Asks", 4).Close);
-        indicator.Trade(Sell, 0, 0, (105, 10));
         return indicator;
     }
 
@@ -47,9 +44,14 @@ public class DayLevelTests
     public void Market_Expansion_scores_both_sides_against_the_days_open(int timeZone, int dayOpen)
     {
         var indicator = Expansion(timeZone);
+        var d = 2m / (106 - dayOpen);
+
+        // Trades on one side only: R 0.2, P 0.6, Q and W 1 draw the ask side; the bid side stays 0.
+        Assert.Equal(Math.Round(0.12m * d, 12), Math.Round(indicator.Candle("Indicator Asks", 4).Close, 12));
+        Assert.Equal(0, indicator.Candle("Indicator Bids", 4).Close);
+        indicator.Trade(Sell, 0, 0, (105, 10));
 
         // R 0.2 and 0.1, P 0.6 and 0.4, Q 0.5 each, W 2/3 and 1/3, D = 2 / (106 - day open).
-        var d = 2m / (106 - dayOpen);
         Assert.Equal(Math.Round(0.135m * d, 12), Math.Round(indicator.Candle("Indicator Asks", 4).Close, 12));
         Assert.Equal(Math.Round(-0.18m * d, 12), Math.Round(indicator.Candle("Indicator Bids", 4).Close, 12));
     }
@@ -59,6 +61,10 @@ public class DayLevelTests
     {
         var indicator = Expansion(0);
         indicator.Bar("2026-01-07 00:00", 110, 112, 110, 112);
+        // A bid added below the book and pulled once a lower one came was never counted.
+        indicator.Depth(Bid, 98, 10);
+        indicator.Depth(Bid, 97, 5);
+        indicator.Depth(Bid, 98, 0);
         indicator.Trade(Buy, 0, 0, (112, 4));
         indicator.Trade(Sell, 0, 0, (111, 4));
 
@@ -106,6 +112,21 @@ public class DayLevelTests
         indicator.Trade(Buy, 0, 0, (1200, 1));
         indicator.Depth(Bid, 1199, 5);
         Assert.Equal((1200m, 0m), (indicator.Value("Цена открытия", 5), indicator.Value("Цена открытия", 4)));
+    }
+
+    [Fact]
+    public void Market_Balanced_Fixed_new_day_draws_nothing_until_its_session_opens()
+    {
+        var indicator = new Market_Balanced_Fixed { TimeZone = 2 };
+        TwoDays(indicator, 940, 980, 1000, 1030, 1040);
+        indicator.Depth(Bid, 999, 5);
+
+        // Three days later, before 02:00: no open is found yet.
+        indicator.Bar("2026-01-09 00:00", 1100, 1100, 1100, 1100);
+        indicator.Trade(Buy, 0, 0, (1100, 1));
+        indicator.Depth(Bid, 1099, 5);
+        indicator.Bar("2026-01-09 01:00", 1100, 1100, 1100, 1100);
+        Assert.Equal((0m, 0m), (indicator.Value("MAX", 5), indicator.Value("MAX", 6)));
     }
 
     [Fact]

@@ -84,6 +84,13 @@ public class OrderBookTests
         indicator.Depth(Ask, 103, 5);
         Assert.Equal(5, indicator.Candle("Asks", 1).Close);
         Assert.Equal(30, indicator.Candle("Asks", 0).Close);
+
+        // A pulled level is forgotten: a second zero takes nothing more, and a refill counts in full.
+        indicator.Depth(Ask, 102, 20);
+        indicator.Depth(Ask, 102, 0);
+        indicator.Depth(Ask, 102, 0);
+        indicator.Depth(Ask, 102, 15);
+        Assert.Equal(20, indicator.Candle("Asks", 1).Close);
     }
 
     [Fact]
@@ -92,21 +99,23 @@ public class OrderBookTests
         var indicator = new Market_Risk_Limits_Cumulative { FilterMin = 15 };
         indicator.Bar("2026-01-06 10:00:00", 100, 101, 99, 100);
         indicator.Depth(Ask, 105, 50);
-        indicator.Depth(Ask, 104, 20);
+        // Two changes of 10 at the same moment pass the filter together.
+        indicator.Depth(Ask, 104, 10);
+        indicator.Depth(Ask, 103, 10);
 
         // Without time groups the two changes of 10 stay apart, each below the filter.
         indicator.UseTime = false;
-        indicator.Depth(Ask, 103, 10);
         indicator.Depth(Ask, 102, 10);
+        indicator.Depth(Ask, 101, 10);
         Assert.Equal(20, indicator.Candle("Asks", 0).Close);
 
         indicator.FilterMin = 5;
-        indicator.Depth(Ask, 101, 10);
+        indicator.Depth(Ask, 100, 10);
         Assert.Equal(30, indicator.Candle("Asks", 0).Close);
     }
 
     [Fact]
-    public void Market_Risk_Limits_Cumulative_side_at_or_below_zero_starts_again_from_zero()
+    public void Market_Risk_Limits_Cumulative_side_below_zero_starts_again_from_zero()
     {
         var indicator = new Market_Risk_Limits_Cumulative();
         indicator.Bar("2026-01-06 10:00:00", 100, 101, 99, 100);
