@@ -172,7 +172,7 @@ namespace GarvoTec
                 }
                 // Totals are rebuilt from the whole book on every update, so a filter change shows
                 // up on the next depth event.
-                decimal max1 = 0;
+                decimal bidTotal = 0;
                 foreach (KeyValuePair<decimal, MarketDataArg> kvp in _bids)
                 {
                     // A FilterMax below 1 turns off the upper bound. For example, with FilterMin
@@ -180,31 +180,31 @@ namespace GarvoTec
                     // they sum to 10.
                     if ((_bids[kvp.Key].Volume <= _FilterMax || _FilterMax < 1) && (_bids[kvp.Key].Volume >= _FilterMin))
                     {
-                        max1 += _bids[kvp.Key].Volume;
+                        bidTotal += _bids[kvp.Key].Volume;
                     }
                 }
-                decimal max2 = 0;
+                decimal askTotal = 0;
                 foreach (KeyValuePair<decimal, MarketDataArg> kvp in _asks)
                 {
                     if ((_asks[kvp.Key].Volume <= _FilterMax || _FilterMax < 1) && (_asks[kvp.Key].Volume >= _FilterMin))
                     {
-                        max2 += _asks[kvp.Key].Volume;
+                        askTotal += _asks[kvp.Key].Volume;
                     }
                 }
                 // Asks plot upward: Close is the latest total and High keeps the largest total
                 // seen in this bar.
-                _Indicator1[CurrentBar - 1].Close = max2;
-                if (_Indicator1[CurrentBar - 1].High < max2)
+                _Indicator1[CurrentBar - 1].Close = askTotal;
+                if (_Indicator1[CurrentBar - 1].High < askTotal)
                 {
-                    _Indicator1[CurrentBar - 1].High = max2;
+                    _Indicator1[CurrentBar - 1].High = askTotal;
                 }
 
                 // Bids are negated so they plot below zero; Low keeps the deepest (largest) bid
                 // total in this bar.
-                _Indicator2[CurrentBar - 1].Close = -max1;
-                if (_Indicator2[CurrentBar - 1].Low > -max1)
+                _Indicator2[CurrentBar - 1].Close = -bidTotal;
+                if (_Indicator2[CurrentBar - 1].Low > -bidTotal)
                 {
-                    _Indicator2[CurrentBar - 1].Low = -max1;
+                    _Indicator2[CurrentBar - 1].Low = -bidTotal;
                 }
             }
             catch (Exception)
