@@ -278,7 +278,7 @@ namespace GarvoTec
 				try
 				{
 					decimal difference = 0;
-					bool flag = false;
+					bool deeperLevelExists = false;
 					if (arg.DataType == MarketDataType.Bid)
 					{
 						// A new bid level counts toward _LimitBid only when a lower bid already
@@ -288,16 +288,16 @@ namespace GarvoTec
 							if (arg.Volume > 0)
 							{
 								// analyze prices
-								flag = false;
+								deeperLevelExists = false;
 								foreach (var b in _bids)
 						{
 							if (_bids[b.Key].Price < arg.Price)
 							{
-								flag = true;
+								deeperLevelExists = true;
 								break;
 							}
 						}
-								if (flag)
+								if (deeperLevelExists)
 								{
 									difference = arg.Volume;
 									_LimitBid = _LimitBid + difference;
@@ -312,16 +312,16 @@ namespace GarvoTec
 							if (arg.Volume == 0)
 							{
 								// analyze prices
-								flag = false;
+								deeperLevelExists = false;
 								foreach (var b in _bids)
 						{							
 							if (_bids[b.Key].Price < arg.Price)
 							{
-								flag = true;
+								deeperLevelExists = true;
 								break;
 							}
 						}
-								if (flag)
+								if (deeperLevelExists)
 								{
 									// When a level is removed, its last stored volume is
 									// subtracted, but only under the same lower-level check used
@@ -353,16 +353,16 @@ namespace GarvoTec
 							if (arg.Volume > 0)
 							{
 								// analyze prices
-								flag = false;
+								deeperLevelExists = false;
 								foreach (var a in _asks)
 						{
 							if (_asks[a.Key].Price > arg.Price)
 							{
-								flag = true;
+								deeperLevelExists = true;
 								break;
 							}
 						}
-								if (flag)
+								if (deeperLevelExists)
 								{
 									difference = arg.Volume;
 									_LimitAsk = _LimitAsk + difference;
@@ -376,16 +376,16 @@ namespace GarvoTec
 						{
 							if (arg.Volume == 0)
 							{
-								flag = false;
+								deeperLevelExists = false;
 								foreach (var a in _asks)
 								{
 									if (_asks[a.Key].Price > arg.Price)
 									{
-										flag = true;
+										deeperLevelExists = true;
 										break;
 									}
 								}
-								if (flag)
+								if (deeperLevelExists)
 								{
 									difference = _UncountedAsks.GetValueOrDefault(arg.Price) - _asks[arg.Price].Volume;
 									_LimitAsk = _LimitAsk + difference;

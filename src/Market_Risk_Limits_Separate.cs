@@ -187,7 +187,7 @@ namespace GarvoTec
                 decimal Delta = 0;
                 decimal Close = 0;
 
-                bool flag = false;
+                bool deeperLevelExists = false;
 
                 if (arg.DataType == MarketDataType.Bid)
                 {
@@ -196,16 +196,16 @@ namespace GarvoTec
                         // A new level with zero volume is neither charted nor stored.
                         if (arg.Volume > 0)
                         {
-                            flag = false;
+                            deeperLevelExists = false;
                             // Charted only when some stored bid sits below this price. So the
                             // first level in an empty book is stored but not charted.
                             foreach (var order in _bids)
                                 if (_bids[order.Key].Price < arg.Price)
                                 {
-                                    flag = true;
+                                    deeperLevelExists = true;
                                     break;
                                 }
-                            if (flag)
+                            if (deeperLevelExists)
                             {
                                 Delta = arg.Volume;
                                 // Size must be at most FilterMax unless FilterMax < 1, and at
@@ -228,16 +228,16 @@ namespace GarvoTec
                     {
                         if (arg.Volume == 0)
                         {
-                            flag = false;
+                            deeperLevelExists = false;
                             // Runs before Remove. The strict comparison means the level itself
-                            // never sets the flag.
+                            // never counts as deeper.
                             foreach (var order in _bids)
                                 if (_bids[order.Key].Price < arg.Price)
                                 {
-                                    flag = true;
+                                    deeperLevelExists = true;
                                     break;
                                 }
-                            if (flag)
+                            if (deeperLevelExists)
                             {
                                 Delta = -_bids[arg.Price].Volume;
 
@@ -296,14 +296,14 @@ namespace GarvoTec
                     {
                         if (arg.Volume > 0)
                         {
-                            flag = false;
+                            deeperLevelExists = false;
                             foreach (var order in _asks)
                                 if (_asks[order.Key].Price > arg.Price)
                                 {
-                                    flag = true;
+                                    deeperLevelExists = true;
                                     break;
                                 }
-                            if (flag)
+                            if (deeperLevelExists)
                             {
                                 Delta = arg.Volume;
                                 if ((Delta <= _FilterMax || _FilterMax < 1) && Delta >= _FilterMin)
@@ -321,14 +321,14 @@ namespace GarvoTec
                     {
                         if (arg.Volume == 0)
                         {
-                            flag = false;
+                            deeperLevelExists = false;
                             foreach (var order in _asks)
                                 if (_asks[order.Key].Price > arg.Price)
                                 {
-                                    flag = true;
+                                    deeperLevelExists = true;
                                     break;
                                 }
-                            if (flag)
+                            if (deeperLevelExists)
                             {
                                 Delta = -_asks[arg.Price].Volume;
 
