@@ -454,7 +454,7 @@ namespace GarvoTec
 				_LevelMin[x] = 0;
 			}
 
-			IndicatorCandle currentCandle;
+			IndicatorCandle previousCandle;
 			IndicatorCandle candle;
 			DateTime CurrDate = GetCandle(CurrentBar - 1).Time;
 
@@ -463,7 +463,7 @@ namespace GarvoTec
 			for (var i = CurrentBar - 1; i > 0; i--)
 			{
 				candle = GetCandle(i);
-				currentCandle = GetCandle(i - 1);
+				previousCandle = GetCandle(i - 1);
 
 				TimeSpan ts = CurrDate - candle.Time;
 
@@ -473,7 +473,7 @@ namespace GarvoTec
 					{
 						// With no offset, the open is the first bar whose calendar day differs
 						// from the bar before it.
-						if (candle.Time.Hour >= _TimeZone && currentCandle.Time.DayOfYear != candle.Time.DayOfYear)
+						if (candle.Time.Hour >= _TimeZone && previousCandle.Time.DayOfYear != candle.Time.DayOfYear)
 						{
 							_DayOpen = candle.Open;
 							_DayOpenFound = true;
@@ -486,7 +486,7 @@ namespace GarvoTec
 					{
 						// With a positive offset, the open is the first bar at or after that hour
 						// whose previous bar is before that hour.
-						if (candle.Time.Hour >= _TimeZone && currentCandle.Time.Hour < _TimeZone)
+						if (candle.Time.Hour >= _TimeZone && previousCandle.Time.Hour < _TimeZone)
 						{
 							_DayOpen = candle.Open;
 							_DayOpenFound = true;
@@ -499,7 +499,7 @@ namespace GarvoTec
 					{
 						// A negative offset is wrapped to an hour of the previous evening, so -3
 						// looks for the first bar at hour 21 or later after a bar before 21.
-						if (candle.Time.Hour >= (24 + _TimeZone) && currentCandle.Time.Hour < (24 + _TimeZone))
+						if (candle.Time.Hour >= (24 + _TimeZone) && previousCandle.Time.Hour < (24 + _TimeZone))
 						{
 							_DayOpen = candle.Open;
 							_DayOpenFound = true;

@@ -133,13 +133,13 @@ namespace GarvoTec
 			for(int bar = CurrentBar-1; bar > 0; --bar)
 			{
 				var candle = GetCandle(bar);
-				var candle1 = GetCandle(bar-1);
+				var previousCandle = GetCandle(bar-1);
 				// Stopping at 25 hours keeps the search within one session even when bar spacing
 				// is irregular.
 				if ((lastBarTime - candle.Time).TotalHours < 25)
 				{
 					if (_TimeZone == 0){
-						if (candle.Time.Hour >= 0 && candle1.Time.DayOfYear != candle.Time.DayOfYear)
+						if (candle.Time.Hour >= 0 && previousCandle.Time.DayOfYear != candle.Time.DayOfYear)
 	                	    {
 								_DayOpen = candle.Open;
 								_DayOpenFound = true;
@@ -150,7 +150,7 @@ namespace GarvoTec
 					}
 					
 					if (_TimeZone > 0){
-						if (candle.Time.Hour >= _TimeZone && candle1.Time.Hour < _TimeZone)
+						if (candle.Time.Hour >= _TimeZone && previousCandle.Time.Hour < _TimeZone)
 	                	    {
 								_DayOpen = candle.Open;
 								_DayOpenFound = true;
@@ -162,7 +162,7 @@ namespace GarvoTec
 					}
 					
 					if (_TimeZone < 0){
-						if (candle.Time.Hour >= (24 + _TimeZone) && candle1.Time.Hour < (24 + _TimeZone))
+						if (candle.Time.Hour >= (24 + _TimeZone) && previousCandle.Time.Hour < (24 + _TimeZone))
 	                	    {
 								_DayOpen = candle.Open;
 								_DayOpenFound = true;
@@ -432,11 +432,11 @@ namespace GarvoTec
 					
 	            	if (_DayOpenFound == false) return;
 	
-	            	decimal by = _DayOpen - CurrentCandle.Close;
-		            if (by == 0) return;
+	            	decimal distanceFromOpen = _DayOpen - CurrentCandle.Close;
+		            if (distanceFromOpen == 0) return;
 		            // The bar body divided by the distance from the day open to the close. With
 		            // open 100, a bar going 104 to 106 gives |2/-6| = 0.333.
-		            _D = Math.Abs((CurrentCandle.Close - CurrentCandle.Open) / by);
+		            _D = Math.Abs((CurrentCandle.Close - CurrentCandle.Open) / distanceFromOpen);
 	
 					if (_VolumeAsk + _VolumeBid == 0)	return;
 		            _Qask = _VolumeAsk / (_VolumeAsk + _VolumeBid);
