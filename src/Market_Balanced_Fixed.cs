@@ -374,8 +374,7 @@ namespace GarvoTec
 		/// </summary>
 		private void Calculate(IndicatorCandle candle, int bar)
 		{
-			DateTime CurrDate = new DateTime();
-			CurrDate = GetCandle(CurrentBar - 1).Time;
+			DateTime CurrDate = GetCandle(CurrentBar - 1).Time;
 
 			TimeSpan ts = CurrDate - candle.Time;
 
@@ -528,7 +527,7 @@ namespace GarvoTec
 
 					// Uses day-of-year only, so bars with the same day number in another year also
 					// match unless the 25-hour test excludes them.
-					if (GetCandle(i).Time.DayOfYear == _LastDay.DayOfYear && ts.TotalHours < 25)
+					if (candle.Time.DayOfYear == _LastDay.DayOfYear && ts.TotalHours < 25)
 					{
 						Calculate(candle, i);
 					}

@@ -303,8 +303,7 @@ namespace GarvoTec
         /// <param name="bar">индекс свечи (бара)</param>
         private void Calculate(IndicatorCandle candle, int bar)
         {
-            DateTime lastTime = new DateTime();
-            lastTime = GetCandle(CurrentBar - 1).Time;
+            DateTime lastTime = GetCandle(CurrentBar - 1).Time;
             if ((lastTime - candle.Time).TotalHours < 25 && candle.Time.DayOfYear == lastTime.DayOfYear)
             {
                 decimal dist = 0;
@@ -347,8 +346,7 @@ namespace GarvoTec
         {
             if (_Middle > 0 && _Max > 0)
             {
-                DateTime lastTime = new DateTime();
-                lastTime = GetCandle(CurrentBar - 1).Time;
+                DateTime lastTime = GetCandle(CurrentBar - 1).Time;
                 _LastDay = lastTime;
 
                 IndicatorCandle candle;
@@ -357,7 +355,7 @@ namespace GarvoTec
                 {
                     candle = GetCandle(bar);
                     TimeSpan ts = lastTime - candle.Time;
-                    if (GetCandle(bar).Time.DayOfYear == _LastDay.DayOfYear && (ts).TotalHours < 25)
+                    if (candle.Time.DayOfYear == _LastDay.DayOfYear && ts.TotalHours < 25)
                     {
                         Calculate(candle,bar);
                     }

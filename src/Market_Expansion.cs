@@ -128,8 +128,7 @@ namespace GarvoTec
 		/// </summary>
 		void init()
 		{
-			DateTime lastBarTime = new DateTime();
-			lastBarTime = GetCandle(CurrentBar-1).Time;
+			DateTime lastBarTime = GetCandle(CurrentBar-1).Time;
 			for(int bar = CurrentBar-1; bar > 0; --bar)
 			{
 				var candle = GetCandle(bar);
@@ -402,7 +401,7 @@ namespace GarvoTec
 						}
 					}
 				}
-				catch (Exception ex) {return;}
+				catch (Exception) {return;}
 			CalculateIndicator();
 			}
         }

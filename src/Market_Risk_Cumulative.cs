@@ -229,7 +229,7 @@ namespace GarvoTec
 			}
 			}
 			}
-			catch (Exception ex) {}
+			catch (Exception) {}
 
      	
                     }

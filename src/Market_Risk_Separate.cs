@@ -268,8 +268,6 @@ namespace GarvoTec
 
         protected override void CumulativeTrade(CumulativeTrade arg)
         {
-            int i = 0;
-
             // On a new bar the totals and both candles restart from 0. After that, High and Low
             // only extend.
             if (CurrentBar > TotalBars)
@@ -297,7 +295,7 @@ namespace GarvoTec
             {
                 // Each tick is compared with the tick before it, including the last tick of the
                 // previous call.
-                for (i = 0; i < arg.Ticks.Count; i++)
+                for (int i = 0; i < arg.Ticks.Count; i++)
                 {
                     MarketDataArg argNew = arg.Ticks[i];
                     if (!first)
