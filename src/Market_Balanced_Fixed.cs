@@ -341,7 +341,7 @@ namespace GarvoTec
 			_LevelMin.ShowCurrentValue = false;
 
 			// Places the levels on the price chart rather than in a separate panel.
-			this.Panel = "Chart";
+			this.Panel = IndicatorDataProvider.CandlesPanel;
 
 			// Default width of 300 ticks; _first starts true, so the first depth update runs init
 			// to find the open.

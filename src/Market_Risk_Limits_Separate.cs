@@ -59,7 +59,7 @@ namespace GarvoTec
             SetupColors();
             // 0 makes the first depth update reset the current bar's candles.
             TotalBars = 0;
-            Panel = "NewPanel";
+            Panel = IndicatorDataProvider.NewPanel;
 
             // A FilterMax below 1 means no upper bound, and FilterMin 0 admits every size, so by
             // default every change counts.

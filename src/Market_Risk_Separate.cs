@@ -93,7 +93,7 @@ namespace GarvoTec
             DeltaMinusColor = System.Windows.Media.Color.FromRgb(0, 0, 255);
             SetupColors();
             TotalBars = 0;
-            Panel = "NewPanel";
+            Panel = IndicatorDataProvider.NewPanel;
 
             // FilterMax below 1 means no upper bound, so with FilterMin 0 every tick counts.
             FilterMax = 0;
